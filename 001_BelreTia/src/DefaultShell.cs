@@ -5,7 +5,7 @@ namespace BelreTia;
 public sealed class DefaultShell : IShell
 {
     /// <remarks>One full-desktop entry.</remarks>
-    public IReadOnlyList<(string Name, string Display)> Screens() =>
+    public IReadOnlyList<(string Name, string Preview)> Screens() =>
         new[] { ("Full desktop", "desktop") };
 
     /// <summary>

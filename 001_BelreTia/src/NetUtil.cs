@@ -39,12 +39,12 @@ public static class NetUtil
     }
 
     /// <summary>Every up IPv4 address with its adapter name.</summary>
-    public static List<(string Ip, string Name)> AllIPv4() =>
+    public static List<(string Ip, string Label)> AllIPv4() =>
         NetworkInterface.GetAllNetworkInterfaces()
             .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
             .SelectMany(n => n.GetIPProperties().UnicastAddresses
                 .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
-                .Select(a => (Ip: a.Address.ToString(), Name: n.Name)))
+                .Select(a => (Ip: a.Address.ToString(), Label: n.Name)))
             .ToList();
 
     /// <summary>True when nothing is listening on this TCP port (bind succeeds then releases).</summary>
