@@ -10,7 +10,7 @@ public static class Paths
 
     /// <summary>The per-user data folder, beside AppPrefs.FilePath (roaming, unlike Names.UserDir).</summary>
     private static string UserDataDir =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BelreTia");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "BelreTia");
 
     /// <summary>Settable so that tests and the Linux start can point it elsewhere; it exists when asked for.</summary>
     public static string DataDir
