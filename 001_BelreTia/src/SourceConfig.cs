@@ -177,10 +177,11 @@ public sealed class SourceConfig
             case SourceType.Http:
             case SourceType.Image: if (string.IsNullOrWhiteSpace(Url))
                     throw new InvalidOperationException($"Source '{Id}': {Type} needs \"url\"."); break;
-            // Only the number of tiles is checked.
-            case SourceType.Wall: if (Tiles.Count is < 2 or > 4)
+            // Only the number of tiles is checked, and only on an enabled wall: one that lost a tile is
+            // switched off and kept, to be fixed.
+            case SourceType.Wall when Enabled: if (Tiles.Count is < 2 or > 4)
                     throw new InvalidOperationException($"Source '{Id}': wall needs 2-4 \"tiles\"."); break;
-            case SourceType.Pip:
+            case SourceType.Pip when Enabled:
                 if (string.IsNullOrWhiteSpace(MainSource))
                     throw new InvalidOperationException(
                         $"Source '{Id}': picture-in-picture needs a main source.");
