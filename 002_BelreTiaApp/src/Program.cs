@@ -43,7 +43,7 @@ internal static class Program
     {
         try
         {
-            var host = new CameraHost(CameraConfig.Load(Paths.ConfigFile), service: true);
+            var host = new CameraHost(CameraConfig.Load(Paths.ConfigFile), windowsService: true);
             host.StartAsync().GetAwaiter().GetResult();
             host.WaitForShutdownAsync().GetAwaiter().GetResult();
             host.StopAsync().GetAwaiter().GetResult();
