@@ -252,8 +252,11 @@ async function loadSettings() {
     const s = await api('GET', '/api/settings'), e = $('settingsForm').elements;
     for (const k of ['name', 'manufacturer', 'model', 'location']) e[k].value = s.device[k];
     $('serial').textContent = s.device.serial;
+    // A configured address that no adapter has now stays selectable, so saving keeps it.
+    const ips = s.ips.some(x => x.ip === s.network.advertiseIp) || !s.network.advertiseIp ? s.ips
+      : [...s.ips, { ip: s.network.advertiseIp, label: 'configured' }];
     e.advertiseIp.innerHTML = `<option value="">Automatic</option>` +
-      s.ips.map(x => `<option value="${esc(x.ip)}">${esc(x.ip)} (${esc(x.label)})</option>`).join('');
+      ips.map(x => `<option value="${esc(x.ip)}">${esc(x.ip)} (${esc(x.label)})</option>`).join('');
     e.advertiseIp.value = s.network.advertiseIp;
     e.onvifPort.value = s.network.onvifPort; e.rtspPort.value = s.network.rtspPort; e.discovery.checked = s.network.discovery;
     for (const k of Object.keys(s.app)) e[k].checked = s.app[k];
