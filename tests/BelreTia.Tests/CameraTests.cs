@@ -146,7 +146,7 @@ public class CameraTests
     }
 
     [Fact]
-    public async Task MotionReachesAPullPointSubscriptionAndThePage()
+    public async Task MotionReachesPullAndPushSubscriptionsAndThePage()
     {
         await using var h = await StartCamera(c => c.Sources.Add(Harness.Test("yard", motion: true)));
         var motion = new TaskCompletionSource<string>();
@@ -165,6 +165,22 @@ public class CameraTests
         Assert.Contains("Value=\"VSC_yard\"", messages.ToString());
         Assert.Equal("yard", await motion.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         Assert.NotEqual(JsonValueKind.Null, (await h.State()).GetProperty("sources")[0].GetProperty("change").ValueKind);
+
+        // A push subscription gets the current state at its consumer's address.
+        using var consumer = new HttpListener();
+        var port = Harness.FreePort();
+        consumer.Prefixes.Add($"http://127.0.0.1:{port}/notify/");
+        consumer.Start();
+        var pushed = consumer.GetContextAsync();
+        var subscribed = await Soap(h, "/onvif/event_service", "<wsnt:Subscribe xmlns:wsnt=\"http://docs.oasis-open.org/wsn/b-2\" xmlns:wsa=\"http://www.w3.org/2005/08/addressing\">" +
+            $"<wsnt:ConsumerReference><wsa:Address>http://127.0.0.1:{port}/notify/</wsa:Address></wsnt:ConsumerReference></wsnt:Subscribe>");
+        Assert.Contains("<wsnt:SubscribeResponse>", subscribed.Xml);
+        var notify = await pushed.WaitAsync(TimeSpan.FromSeconds(10));
+        var note = await new StreamReader(notify.Request.InputStream).ReadToEndAsync();
+        notify.Response.Close();
+        Assert.Contains("<wsnt:Notify>", note);
+        Assert.Contains("tns1:RuleEngine/CellMotionDetector/Motion", note);
+        Assert.Contains("InvalidArgVal", (await Soap(h, "/onvif/event_service", "<wsnt:Subscribe xmlns:wsnt=\"http://docs.oasis-open.org/wsn/b-2\"/>")).Xml);
 
         Assert.Contains("UnsubscribeResponse", (await Soap(h, path, "<wsnt:Unsubscribe xmlns:wsnt=\"http://docs.oasis-open.org/wsn/b-2\"/>")).Xml);
         Assert.Contains("Unknown subscription", (await Soap(h, path, "<tev:PullMessages/>")).Xml);

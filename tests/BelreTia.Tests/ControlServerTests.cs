@@ -166,6 +166,19 @@ public class ControlServerTests
         var d = await h.Send(Get, "/api/devices");
         Assert.Equal("desktop", d.GetProperty("screens")[0].GetProperty("preview").GetString());
         Assert.Equal(JsonValueKind.Array, d.GetProperty("cameras").ValueKind);
+
+        // ffmpeg's listings: typed names (dshow), names under a header, and indexed names (avfoundation).
+        var (cams, mics) = Tools.ParseDevices(string.Join("\n",
+            "[dshow @ 0x1] \"HD Webcam\" (video)",
+            "[dshow @ 0x1]   Alternative name \"@device_pnp_\\\\?\\usb\"",
+            "[dshow @ 0x1] \"Mic (Realtek)\" (audio)",
+            "[AVFoundation indev @ 0x2] AVFoundation video devices:",
+            "[AVFoundation indev @ 0x2] [0] FaceTime HD Camera [uid:ABC]",
+            "[AVFoundation indev @ 0x2] [1] Capture screen 0",
+            "[AVFoundation indev @ 0x2] AVFoundation audio devices:",
+            "[AVFoundation indev @ 0x2] [0] MacBook Microphone"));
+        Assert.Equal(["HD Webcam", "FaceTime HD Camera"], cams);
+        Assert.Equal(["Mic (Realtek)", "MacBook Microphone"], mics);
     }
 
     [Fact]
