@@ -41,7 +41,7 @@ public sealed class MediaServer : IDisposable
     /// <summary>
     /// Port 0 lets the OS choose a free port; the listener is released so MediaMTX can bind it.
     /// </summary>
-    private static int FreeLoopbackPort()
+    internal static int FreeLoopbackPort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using BelreTia.Core;
 
@@ -53,14 +52,7 @@ public sealed class Harness : IAsyncDisposable
         return new Harness(server, http);
     }
 
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
+    public static int FreePort() => MediaServer.FreeLoopbackPort();
 
     public static SourceConfig Test(string id, bool motion = false) => new()
     {
