@@ -52,7 +52,7 @@ public static class Updater
         // Also returns null when the running version does not parse.
         if (!IsNewer(latest, ControlServer.Version)) return null;
         // Three parts only, because this string becomes part of the setup file name.
-        return dto with { Version = latest.ToString(3) };
+        return dto with { Version = Normalize(latest).ToString(3) };
     }
 
     /// <summary>Angaben zu einer veröffentlichten Version.</summary>

@@ -182,7 +182,7 @@ function readSource() {
   return {
     ...(editing || {}),
     id: e.id.value.trim(), name: e.name.value.trim(), type: e.type.value, enabled: editing ? editing.enabled : true,
-    passthrough: e.passthrough.checked, url: e.url.value, device: e.device.value,
+    passthrough: e.passthrough.checked, url: e.url.value, device: e.device.value.trim() || null,
     tiles: [...document.querySelectorAll('.tile')].map(x => x.value).filter(Boolean),
     mainSource: e.mainSource.value,
     overlays: [...document.querySelectorAll('.overlay')].map(o => ({

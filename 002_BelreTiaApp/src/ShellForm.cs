@@ -65,6 +65,7 @@ internal sealed class ShellForm : Form
             ExitApp();
             return;
         }
+        _web.CreationProperties = new() { UserDataFolder = Path.Combine(Names.UserDir, "WebView2") };
         _web.Source = new Uri(_server.Url);
         UpdateTray();
         Heartbeat.Write("running");

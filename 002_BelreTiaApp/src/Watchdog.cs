@@ -27,7 +27,7 @@ internal static class Watchdog
             using var app = Alive(beat.Pid);
             if (app != null && DateTime.UtcNow - since < Frozen) continue;
             if (app != null)
-                try { app.Kill(entireProcessTree: true); app.WaitForExit(5000); } catch { /* gone meanwhile */ }
+                try { app.Kill(); app.WaitForExit(5000); } catch { /* gone meanwhile */ }
             Heartbeat.LogCrash(new Exception(app == null ? "The app stopped without closing; restarting it." : "The app froze; restarting it."));
             try { Process.Start(Environment.ProcessPath!, "--minimized"); } catch (Exception ex) { Heartbeat.LogCrash(ex); return 1; }
             // The new instance gets time to start and beat before it is judged.

@@ -66,7 +66,7 @@ public class StartupTests
             {
                 var ctx = await feed.GetContextAsync();
                 var json = ctx.Request.Url!.AbsolutePath == "/bad.json" ? "{\"version\":\"x\"}"
-                    : "{\"version\":\"99.1.0.7\",\"url\":\"https://download.belretia.com/s.exe\",\"sha256\":\"" + new string('a', 64) + "\",\"notes\":\"New things\"}";
+                    : "{\"version\":\"99.1\",\"url\":\"https://download.belretia.com/s.exe\",\"sha256\":\"" + new string('a', 64) + "\",\"notes\":\"New things\"}";
                 await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(json));
                 ctx.Response.Close();
             }
