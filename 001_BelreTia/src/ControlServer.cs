@@ -700,7 +700,7 @@ public sealed class ControlServer : IAsyncDisposable
                 {
                     AddLog(LogLevel.Information, "Downloading BelreTia " + rel.Version + "…");
                     // Uses the shutdown token, so closing the app cancels the download. That
-                    // cancellation is swallowed below without an error.
+                    // cancellation is swallowed below without an error; a timeout is not.
                     var path = await Updater.DownloadAsync(rel, p => _update.Pct = p, _stopping.Token);
                     AddLog(LogLevel.Information, "BelreTia " + rel.Version + " downloaded and checked. Starting the installer…");
 
@@ -716,7 +716,7 @@ public sealed class ControlServer : IAsyncDisposable
                     if (err != null) throw new InvalidOperationException(err);
                     // No error: the program is closing itself and running the installer.
                 }
-                catch (OperationCanceledException) { }
+                catch (OperationCanceledException) when (_stopping.IsCancellationRequested) { }
                 catch (Exception ex)
                 {
                     _update.Error = ex.Message;

@@ -206,21 +206,24 @@ public sealed class MediaServer : IDisposable
                 _log.LogInformation("mediamtx: {Line}", e.Data);
         };
         p.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) _log.LogWarning("mediamtx: {Line}", e.Data); };
-        // Restarts after 3 s unless Kill ran in the meantime; each relaunch attaches its own
-        // handler.
+        // Restarts after 3 s unless Kill ran, or another process took over, in the meantime; each
+        // relaunch attaches its own handler.
         p.Exited += async (_, _) =>
         {
             if (_stopping) return;
             _log.LogError("MediaMTX exited (code {Code}); restarting in 3 s", SafeExit(p));
             await Task.Delay(3000);
-            if (!_stopping) Launch();
+            if (!_stopping && _proc == p) Launch();
         };
         p.Start();
         ChildProcesses.Track(p);
         ChildProcesses.Remember(p);
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
+        // The process this one replaces has exited or was killed: its handles are released.
+        var old = _proc;
         _proc = p;
+        old?.Dispose();
         _log.LogInformation("MediaMTX started (pid {Pid}) on RTSP port {Port}", p.Id, RtspPort);
     }
 

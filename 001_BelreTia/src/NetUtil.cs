@@ -52,7 +52,7 @@ public static class NetUtil
     {
         try
         {
-            var l = new TcpListener(IPAddress.Any, port);
+            using var l = new TcpListener(IPAddress.Any, port);
             l.Start();
             l.Stop();
             return true;

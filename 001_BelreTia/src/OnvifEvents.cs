@@ -117,9 +117,13 @@ public sealed class OnvifEvents : IDisposable
     /// </summary>
     public string SetSynchronizationPoint(Subscription? s)
     {
-        // A null subscription means every current subscription gets a sync point.
+        // A null subscription means every current subscription gets a sync point. Push
+        // subscriptions are flushed here, as EnqueueInitialState leaves that to its caller.
         foreach (var sub in s is null ? _subs.Values.ToArray() : [s])
+        {
             EnqueueInitialState(sub);
+            if (sub.PushUrl is not null) _ = FlushPushAsync(sub);
+        }
         return "<tev:SetSynchronizationPointResponse/>";
     }
 

@@ -38,7 +38,7 @@ public sealed class SourceRunner : IDisposable
     public Func<string, string?>? WebcamOwner { get; init; }
     // What stopped this source, spoken plainly (null when nothing is wrong).
     public string? Problem { get; private set; }
-    public string LastError => string.Join("\n", _lastLines);
+    public string LastError { get { lock (_lastLines) return string.Join("\n", _lastLines); } }
 
     /// <summary>Starts this source: keeps ffmpeg running in the background and restarts it if it stops.</summary>
     public void Start()
@@ -91,6 +91,8 @@ public sealed class SourceRunner : IDisposable
             catch (Exception ex)
             {
                 _log.LogError("[{Id}] could not start ffmpeg: {Msg}", _src.Id, ex.Message);
+                // A launch that failed ran for no time, so it does not reset the backoff below.
+                _startedUtc = DateTime.UtcNow;
             }
 
             if (ct.IsCancellationRequested) break;
@@ -159,7 +161,10 @@ public sealed class SourceRunner : IDisposable
         proc.BeginErrorReadLine();
         _startedUtc = DateTime.UtcNow;
         // _proc is set only after a successful Start, so Running stays false while a launch fails.
+        // The process it replaces has exited, so its handles are released.
+        var old = _proc;
         _proc = proc;
+        old?.Dispose();
     }
 
     // Address where the server publishes this source
@@ -511,7 +516,7 @@ public sealed class SourceRunner : IDisposable
         // drawtext gets an explicit font file; the text goes in a UTF-8 file (textfile=)
         // so it needs no escaping inside the filter.
         string text = _src.Overlay.Replace("%", @"\%")
-            .Replace("{name}", _src.DisplayName)
+            .Replace("{name}", _src.DisplayName.Replace("%", @"\%"))
             .Replace("{time}", @"%{localtime:%Y-%m-%d %H\:%M\:%S}");
         string textfile = Path.Combine(_textDir, "overlay_" + _src.Id + ".txt");
         // Rewritten on every argument build, so each restart picks up the current text and name.
@@ -669,5 +674,6 @@ public sealed class SourceRunner : IDisposable
         _cts?.Cancel();
         _watcher?.Dispose();
         Restart();
+        _proc?.Dispose();
     }
 }

@@ -33,8 +33,9 @@ public static class Tools
         catch { return false; }
     });
 
-    /// <summary>True when this ffmpeg build carries the drawtext overlay filter.</summary>
-    public static bool HasDrawtext => _drawtext.Value;
+    /// <summary>True when this ffmpeg build carries the drawtext overlay filter. The answer is kept
+    /// only once ffmpeg is there, so a download made later is still probed.</summary>
+    public static bool HasDrawtext => TryFind("ffmpeg") is not null && _drawtext.Value;
 
     private static string Run(string args)
     {
@@ -49,10 +50,10 @@ public static class Tools
         ChildProcesses.Track(p);
         ChildProcesses.Remember(p);
         var readErr = p.StandardError.ReadToEndAsync();   // drain both pipes or we deadlock
-        var stdout = p.StandardOutput.ReadToEnd();
+        var stdout = p.StandardOutput.ReadToEndAsync();   // …and neither blocks before the timeout
         if (!p.WaitForExit(15000))
             try { p.Kill(true); } catch { }
-        return readErr.Result + stdout;
+        return readErr.Result + stdout.Result;
     }
 
     /// <summary>Runs ffmpeg once and returns its device-listing output.</summary>

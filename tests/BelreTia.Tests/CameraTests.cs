@@ -180,6 +180,14 @@ public class CameraTests
         notify.Response.Close();
         Assert.Contains("<wsnt:Notify>", note);
         Assert.Contains("tns1:RuleEngine/CellMotionDetector/Motion", note);
+        // A synchronization point sends the current state to the push consumer again.
+        Assert.Contains("SetSynchronizationPointResponse", (await Soap(h, "/onvif/event_service", "<tev:SetSynchronizationPoint/>")).Xml);
+        for (note = ""; !note.Contains("PropertyOperation=\"Initialized\"");)
+        {
+            var next = await consumer.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
+            note = await new StreamReader(next.Request.InputStream).ReadToEndAsync();
+            next.Response.Close();
+        }
         Assert.Contains("InvalidArgVal", (await Soap(h, "/onvif/event_service", "<wsnt:Subscribe xmlns:wsnt=\"http://docs.oasis-open.org/wsn/b-2\"/>")).Xml);
 
         Assert.Contains("UnsubscribeResponse", (await Soap(h, path, "<wsnt:Unsubscribe xmlns:wsnt=\"http://docs.oasis-open.org/wsn/b-2\"/>")).Xml);
