@@ -515,8 +515,8 @@ public sealed class SourceRunner : IDisposable
         }
         // drawtext gets an explicit font file; the text goes in a UTF-8 file (textfile=)
         // so it needs no escaping inside the filter.
-        string text = _src.Overlay.Replace("%", @"\%")
-            .Replace("{name}", _src.DisplayName.Replace("%", @"\%"))
+        string text = _src.Overlay.Replace("{name}", _src.DisplayName)
+            .Replace("%", @"\%")
             .Replace("{time}", @"%{localtime:%Y-%m-%d %H\:%M\:%S}");
         string textfile = Path.Combine(_textDir, "overlay_" + _src.Id + ".txt");
         // Rewritten on every argument build, so each restart picks up the current text and name.
