@@ -73,7 +73,7 @@ public sealed class Discovery(CameraManager cam, ILogger<Discovery> log) : Backg
         // A missing MessageID yields an empty RelatesTo rather than no reply.
         var msgId = doc.Root!.Descendants().FirstOrDefault(e => e.Name.LocalName == "MessageID")?.Value.Trim() ?? "";
         return Envelope("http://schemas.xmlsoap.org/ws/2005/04/discovery/ProbeMatches",
-            $"<wsa:RelatesTo>{Soap.X(msgId)}</wsa:RelatesTo><wsa:To>http://schemas.xmlsoap.org/ws/2004/08/addressing/role/anonymous</wsa:To>",
+            $"<wsa:RelatesTo>{Soap.Escape(msgId)}</wsa:RelatesTo><wsa:To>http://schemas.xmlsoap.org/ws/2004/08/addressing/role/anonymous</wsa:To>",
             $"<d:ProbeMatches><d:ProbeMatch>{Description()}</d:ProbeMatch></d:ProbeMatches>");
     }
 
@@ -83,7 +83,7 @@ public sealed class Discovery(CameraManager cam, ILogger<Discovery> log) : Backg
     private string Description() =>
         $"<wsa:EndpointReference><wsa:Address>{EndpointRef}</wsa:Address></wsa:EndpointReference>" +
         $"<d:Types>dn:NetworkVideoTransmitter tds:Device</d:Types>" +
-        $"<d:Scopes>{Soap.X(ScopesText)}</d:Scopes><d:XAddrs>{XAddr}</d:XAddrs><d:MetadataVersion>1</d:MetadataVersion>";
+        $"<d:Scopes>{Soap.Escape(ScopesText)}</d:Scopes><d:XAddrs>{XAddr}</d:XAddrs><d:MetadataVersion>1</d:MetadataVersion>";
 
     private string Hello() =>
         Envelope("http://schemas.xmlsoap.org/ws/2005/04/discovery/Hello",

@@ -238,7 +238,7 @@ public sealed class OnvifEvents : IDisposable
                "<wsnt:NotificationMessage><wsnt:Topic Dialect=\"http://www.onvif.org/ver10/tev/topicExpression/ConcreteSet\">tns1:RuleEngine/CellMotionDetector/Motion</wsnt:Topic>" +
                $"<wsnt:Message><tt:Message UtcTime=\"{utc}\" PropertyOperation=\"{op}\">" +
                $"<tt:Source><tt:SimpleItem Name=\"VideoSourceConfigurationToken\" Value=\"{Tokens.VideoSourceConfig(src)}\"/>" +
-               $"<tt:SimpleItem Name=\"VideoAnalyticsConfigurationToken\" Value=\"VAC_{Soap.X(src.Id)}\"/>" +
+               $"<tt:SimpleItem Name=\"VideoAnalyticsConfigurationToken\" Value=\"VAC_{Soap.Escape(src.Id)}\"/>" +
                "<tt:SimpleItem Name=\"Rule\" Value=\"MyMotionDetectorRule\"/></tt:Source>" +
                $"<tt:Data><tt:SimpleItem Name=\"IsMotion\" Value=\"{(on ? "true" : "false")}\"/></tt:Data></tt:Message></wsnt:Message></wsnt:NotificationMessage>";
     }

@@ -79,7 +79,7 @@ public sealed class OnvifService(CameraConfig cfg, CameraManager cam, OnvifEvent
     private static string Fault(string code, string reason) =>
         "<s:Fault><s:Code><s:Value>s:Sender</s:Value>" +
         $"<s:Subcode><s:Value>{code}</s:Value></s:Subcode></s:Code>" +
-        $"<s:Reason><s:Text xml:lang=\"en\">{Soap.X(reason)}</s:Text></s:Reason></s:Fault>";
+        $"<s:Reason><s:Text xml:lang=\"en\">{Soap.Escape(reason)}</s:Text></s:Reason></s:Fault>";
 
     /// <summary>The configured user a WS-Security UsernameToken names, checked as digest or as text.</summary>
     private OnvifUser? UsernameToken(Soap.Request r)
@@ -132,9 +132,9 @@ public sealed class OnvifService(CameraConfig cfg, CameraManager cam, OnvifEvent
             // Device
             "GetSystemDateAndTime" => SystemDateAndTime(),
             "GetDeviceInformation" =>
-                $"<tds:GetDeviceInformationResponse><tds:Manufacturer>{Soap.X(cfg.Device.Manufacturer)}</tds:Manufacturer>" +
-                $"<tds:Model>{Soap.X(cfg.Device.Model)}</tds:Model><tds:FirmwareVersion>{Soap.X(cfg.Device.FirmwareVersion)}</tds:FirmwareVersion>" +
-                $"<tds:SerialNumber>{Soap.X(cfg.Device.SerialNumber)}</tds:SerialNumber><tds:HardwareId>{Soap.X(cfg.Device.Model)}</tds:HardwareId></tds:GetDeviceInformationResponse>",
+                $"<tds:GetDeviceInformationResponse><tds:Manufacturer>{Soap.Escape(cfg.Device.Manufacturer)}</tds:Manufacturer>" +
+                $"<tds:Model>{Soap.Escape(cfg.Device.Model)}</tds:Model><tds:FirmwareVersion>{Soap.Escape(cfg.Device.FirmwareVersion)}</tds:FirmwareVersion>" +
+                $"<tds:SerialNumber>{Soap.Escape(cfg.Device.SerialNumber)}</tds:SerialNumber><tds:HardwareId>{Soap.Escape(cfg.Device.Model)}</tds:HardwareId></tds:GetDeviceInformationResponse>",
             "GetCapabilities" =>
                 "<tds:GetCapabilitiesResponse><tds:Capabilities>" +
                 $"<tt:Device><tt:XAddr>{Base}/onvif/device_service</tt:XAddr></tt:Device>" +
@@ -147,17 +147,17 @@ public sealed class OnvifService(CameraConfig cfg, CameraManager cam, OnvifEvent
                 Service(DeviceNs, "device_service") + Service(MediaNs, "media_service") + Service(EventsNs, "event_service") +
                 "</tds:GetServicesResponse>",
             "GetScopes" => "<tds:GetScopesResponse>" +
-                string.Concat(ScopeUris(cfg).Select(u => $"<tds:Scopes><tt:ScopeDef>Fixed</tt:ScopeDef><tt:ScopeItem>{Soap.X(u)}</tt:ScopeItem></tds:Scopes>")) +
+                string.Concat(ScopeUris(cfg).Select(u => $"<tds:Scopes><tt:ScopeDef>Fixed</tt:ScopeDef><tt:ScopeItem>{Soap.Escape(u)}</tt:ScopeItem></tds:Scopes>")) +
                 "</tds:GetScopesResponse>",
             "GetNetworkInterfaces" =>
-                $"<tds:GetNetworkInterfacesResponse><tds:NetworkInterfaces token=\"{Soap.X(cam.Adapter.Name)}\"><tt:Enabled>true</tt:Enabled>" +
-                $"<tt:Info><tt:Name>{Soap.X(cam.Adapter.Name)}</tt:Name><tt:HwAddress>{cam.Adapter.Mac}</tt:HwAddress><tt:MTU>1500</tt:MTU></tt:Info>" +
+                $"<tds:GetNetworkInterfacesResponse><tds:NetworkInterfaces token=\"{Soap.Escape(cam.Adapter.Name)}\"><tt:Enabled>true</tt:Enabled>" +
+                $"<tt:Info><tt:Name>{Soap.Escape(cam.Adapter.Name)}</tt:Name><tt:HwAddress>{cam.Adapter.Mac}</tt:HwAddress><tt:MTU>1500</tt:MTU></tt:Info>" +
                 $"<tt:IPv4><tt:Enabled>true</tt:Enabled><tt:Config><tt:Manual><tt:Address>{cam.Adapter.Ip}</tt:Address><tt:PrefixLength>24</tt:PrefixLength></tt:Manual>" +
                 "<tt:DHCP>false</tt:DHCP></tt:Config></tt:IPv4></tds:NetworkInterfaces></tds:GetNetworkInterfacesResponse>",
             "GetHostname" => "<tds:GetHostnameResponse><tds:HostnameInformation><tt:FromDHCP>false</tt:FromDHCP>" +
-                $"<tt:Name>{Soap.X(Environment.MachineName)}</tt:Name></tds:HostnameInformation></tds:GetHostnameResponse>",
+                $"<tt:Name>{Soap.Escape(Environment.MachineName)}</tt:Name></tds:HostnameInformation></tds:GetHostnameResponse>",
             "GetUsers" => "<tds:GetUsersResponse>" +
-                string.Concat(cfg.Users.Select(u => $"<tds:User><tt:Username>{Soap.X(u.Username)}</tt:Username><tt:UserLevel>{u.Level}</tt:UserLevel></tds:User>")) +
+                string.Concat(cfg.Users.Select(u => $"<tds:User><tt:Username>{Soap.Escape(u.Username)}</tt:Username><tt:UserLevel>{u.Level}</tt:UserLevel></tds:User>")) +
                 "</tds:GetUsersResponse>",
             // Media
             "GetProfiles" => "<trt:GetProfilesResponse>" +
@@ -194,10 +194,10 @@ public sealed class OnvifService(CameraConfig cfg, CameraManager cam, OnvifEvent
         "<tds:Version><tt:Major>2</tt:Major><tt:Minor>5</tt:Minor></tds:Version></tds:Service>";
 
     private static string MediaUri(string uri) =>
-        $"<trt:MediaUri><tt:Uri>{Soap.X(uri)}</tt:Uri><tt:InvalidAfterConnect>false</tt:InvalidAfterConnect>" +
+        $"<trt:MediaUri><tt:Uri>{Soap.Escape(uri)}</tt:Uri><tt:InvalidAfterConnect>false</tt:InvalidAfterConnect>" +
         "<tt:InvalidAfterReboot>false</tt:InvalidAfterReboot><tt:Timeout>PT0S</tt:Timeout></trt:MediaUri>";
 
-    private static string ProfileToken(SourceConfig s) => "Profile_" + Soap.X(s.Id);
+    private static string ProfileToken(SourceConfig s) => "Profile_" + Soap.Escape(s.Id);
 
     private SourceConfig FindProfile(Soap.Request r)
     {
@@ -209,7 +209,7 @@ public sealed class OnvifService(CameraConfig cfg, CameraManager cam, OnvifEvent
     /// <summary>One profile per active source: its video source, its H.264 encoder and, with audio, its audio encoder.</summary>
     private static string Profile(SourceConfig s, string element)
     {
-        var id = Soap.X(s.Id);
+        var id = Soap.Escape(s.Id);
         var multicast = "<tt:Multicast><tt:Address><tt:Type>IPv4</tt:Type><tt:IPv4Address>0.0.0.0</tt:IPv4Address></tt:Address>" +
                         "<tt:Port>0</tt:Port><tt:TTL>1</tt:TTL><tt:AutoStart>false</tt:AutoStart></tt:Multicast><tt:SessionTimeout>PT60S</tt:SessionTimeout>";
         var audio = !s.HasAudio ? "" :
@@ -217,7 +217,7 @@ public sealed class OnvifService(CameraConfig cfg, CameraManager cam, OnvifEvent
             (s.IsG711 ? "<tt:Encoding>G711</tt:Encoding><tt:Bitrate>64</tt:Bitrate><tt:SampleRate>8</tt:SampleRate>"
                       : $"<tt:Encoding>AAC</tt:Encoding><tt:Bitrate>{s.AudioBitrateKbps}</tt:Bitrate><tt:SampleRate>16</tt:SampleRate>") +
             multicast + "</tt:AudioEncoderConfiguration>";
-        return $"<{element} token=\"{ProfileToken(s)}\" fixed=\"true\"><tt:Name>{Soap.X(s.DisplayName)}</tt:Name>" +
+        return $"<{element} token=\"{ProfileToken(s)}\" fixed=\"true\"><tt:Name>{Soap.Escape(s.DisplayName)}</tt:Name>" +
                $"<tt:VideoSourceConfiguration token=\"{Tokens.VideoSourceConfig(s)}\"><tt:Name>{id}</tt:Name><tt:UseCount>1</tt:UseCount>" +
                $"<tt:SourceToken>{Tokens.VideoSource(s)}</tt:SourceToken><tt:Bounds x=\"0\" y=\"0\" width=\"{s.Width}\" height=\"{s.Height}\"/></tt:VideoSourceConfiguration>" +
                $"<tt:VideoEncoderConfiguration token=\"VEC_{id}\"><tt:Name>{id}</tt:Name><tt:UseCount>1</tt:UseCount><tt:Encoding>H264</tt:Encoding>" +

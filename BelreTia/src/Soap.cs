@@ -10,7 +10,7 @@ namespace BelreTia;
 /// </summary>
 public static class Soap
 {
-    public static string X(string? s) => SecurityElement.Escape(s ?? "");
+    public static string Escape(string? s) => SecurityElement.Escape(s ?? "");
 
     /// <summary>A SOAP 1.2 envelope that declares every prefix the ONVIF bodies use, so that a body
     /// never has to declare its own.</summary>
@@ -72,6 +72,6 @@ public static class Soap
 /// that an NVR can pair an event with the profile it belongs to.</summary>
 public static class Tokens
 {
-    public static string VideoSource(SourceConfig s) => "VS_" + Soap.X(s.Id);
-    public static string VideoSourceConfig(SourceConfig s) => "VSC_" + Soap.X(s.Id);
+    public static string VideoSource(SourceConfig s) => "VS_" + Soap.Escape(s.Id);
+    public static string VideoSourceConfig(SourceConfig s) => "VSC_" + Soap.Escape(s.Id);
 }
