@@ -98,18 +98,18 @@ public sealed class CameraConfig
         // A config written by an earlier release must not keep that release's name, or every NVR that
         // cached it keeps showing a device the installer has replaced. The check is for those exact
         // values, never a rename check, so a name someone chooses is untouched.
-        if (Is(cfg.Device.Name))
+        if (IsEarlierReleaseName(cfg.Device.Name))
         {
             cfg.Device.Name = "BelreTia";
             changed = true;
         }
-        if (Is(cfg.Device.Manufacturer))
+        if (IsEarlierReleaseName(cfg.Device.Manufacturer))
         {
             cfg.Device.Manufacturer = "BelreTia";
             changed = true;
         }
         // Only the exact "-1" model is carried over; any other model string is kept.
-        if (Is(cfg.Device.Model, "-1"))
+        if (IsEarlierReleaseName(cfg.Device.Model, "-1"))
         {
             cfg.Device.Model = "BelreTia-1";
             changed = true;
@@ -135,7 +135,7 @@ public sealed class CameraConfig
     private readonly object _saveLock = new();
 
     /// <summary>
-    /// Matched by Is along with MisspeltBrand, exactly and case included.
+    /// Matched by IsEarlierReleaseName along with MisspeltBrand, exactly and case included.
     /// </summary>
     internal const string Brand = "BelreTia";
 
@@ -160,6 +160,6 @@ public sealed class CameraConfig
 
     /// <summary>True when a config still carries a name an earlier release sent out - and so is being
     /// carried over, not chosen.</summary>
-    internal static bool Is(string v, string suffix = "") =>
+    internal static bool IsEarlierReleaseName(string v, string suffix = "") =>
         v == MisspeltBrand + suffix || v == Brand + suffix;
 }
