@@ -179,13 +179,13 @@ public sealed class EventLoggerProvider : ILoggerProvider
     /// </summary>
     public static event Action<LogLevel, string, string>? Line;
 
-    public ILogger CreateLogger(string category) => new L(category);
+    public ILogger CreateLogger(string category) => new ForwardingLogger(category);
     public void Dispose() { }
 
-    private sealed class L : ILogger
+    private sealed class ForwardingLogger : ILogger
     {
         private readonly string _cat;
-        public L(string category) => _cat = category;
+        public ForwardingLogger(string category) => _cat = category;
         public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
         /// <summary>
         /// Trace and Debug never reach Line, whatever the host filters allow.
