@@ -7,7 +7,7 @@ namespace BelreTia.App;
 /// home of the crash logger for the WinForms app.
 internal static class Heartbeat
 {
-    private static string File_ => System.IO.Path.Combine(Names.UserDir, "heartbeat.json");
+    private static string BeatFile => System.IO.Path.Combine(Names.UserDir, "heartbeat.json");
 
     public sealed record Beat(int Pid, DateTime Utc, string State);
 
@@ -17,16 +17,16 @@ internal static class Heartbeat
         try
         {
             Directory.CreateDirectory(Names.UserDir);
-            var tmp = File_ + ".tmp";
+            var tmp = BeatFile + ".tmp";
             File.WriteAllText(tmp, JsonSerializer.Serialize(new Beat(Environment.ProcessId, DateTime.UtcNow, state)));
-            File.Move(tmp, File_, overwrite: true);
+            File.Move(tmp, BeatFile, overwrite: true);
         }
         catch { /* metadata never takes the app down */ }
     }
 
     public static Beat? Read()
     {
-        try { return JsonSerializer.Deserialize<Beat>(File.ReadAllText(File_)); } catch { return null; }
+        try { return JsonSerializer.Deserialize<Beat>(File.ReadAllText(BeatFile)); } catch { return null; }
     }
 
     public static void LogCrash(Exception? ex)
