@@ -88,7 +88,7 @@ public sealed class ControlServer : IAsyncDisposable
         // A missing file means either a first run or a deleted file. The newest backup is restored
         // before loading, so the load below reads the restored copy.
         var save = !File.Exists(Paths.ConfigFile);
-        var restoredFrom = (string?)null;
+        string? restoredFrom = null;
         if (save)
         {
             // Didn't exist: the first run, OR somebody deleted the file.
@@ -620,10 +620,10 @@ public sealed class ControlServer : IAsyncDisposable
         // Who is connected right now (to the stream, or just looking through ONVIF).
         app.MapGet("/api/connections", async () =>
         {
-            var mgr = _host;
-            var rtsp = mgr?.Media == null ? new List<MediaServer.RtspClient>() : await mgr.Media.ClientsAsync();
+            var host = _host;
+            var rtsp = host?.Media == null ? new List<MediaServer.RtspClient>() : await host.Media.ClientsAsync();
             // ONVIF clients: those that have asked for something in the last 10 minutes.
-            var onvif = mgr?.Onvif?.Clients.Values
+            var onvif = host?.Onvif?.Clients.Values
                 .Where(c => DateTime.UtcNow - c.LastSeenUtc < TimeSpan.FromMinutes(10))
                 .OrderByDescending(c => c.LastSeenUtc).ToList()
                 ?? new List<OnvifService.OnvifClient>();
@@ -638,7 +638,7 @@ public sealed class ControlServer : IAsyncDisposable
                 {
                     ip = c.Ip, lastSeen = c.LastSeenUtc, action = c.LastAction, userAgent = c.UserAgent,
                 }),
-                ffmpegProcesses = mgr?.Events?.Count ?? 0,
+                ffmpegProcesses = host?.Events?.Count ?? 0,
             });
         });
 

@@ -65,17 +65,17 @@ public sealed class MediaServer : IDisposable
             foreach (var s in items.EnumerateArray())
             {
                 // Missing or wrongly typed fields read as "" or 0 instead of throwing.
-                string S(string n) => s.TryGetProperty(n, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() ?? "" : "";
+                string Str(string n) => s.TryGetProperty(n, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() ?? "" : "";
                 long Num(string n) => s.TryGetProperty(n, out var e) && e.ValueKind == JsonValueKind.Number ? e.GetInt64() : 0;
-                var state = S("state");
-                var ip = S("remoteAddr");
+                var state = Str("state");
+                var ip = Str("remoteAddr");
                 if (state != "read") continue;                              // skip publishers, keep viewers
                 if (ip.StartsWith("127.0.0.1") || ip.StartsWith("[::1]")) continue;  // skip our own loopback
                 // An unparsable timestamp leaves Since at default(DateTime).
-                DateTime.TryParse(S("created"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var since);
+                DateTime.TryParse(Str("created"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var since);
                 // Takes whichever byte counter is present; the absent one counts as 0.
                 var bytes = Math.Max(Num("outboundBytes"), Num("bytesSent"));
-                clients.Add(new RtspClient(ip, S("path"), S("transport"), since, bytes));
+                clients.Add(new RtspClient(ip, Str("path"), Str("transport"), since, bytes));
             }
         }
         catch { /* MediaMTX not up / no such endpoint */ }

@@ -262,8 +262,8 @@ public sealed class OnvifEvents : IDisposable
     {
         // The snapshot is taken before removal so the dictionary is not enumerated while it
         // changes.
-        foreach (var id in _subs.Values.Where(s => s.ExpiresUtc < DateTime.UtcNow).ToList())
-            if (_subs.TryRemove(id.Id, out _)) _log.LogDebug("Event subscription {Id} expired", id.Id);
+        foreach (var sub in _subs.Values.Where(s => s.ExpiresUtc < DateTime.UtcNow).ToList())
+            if (_subs.TryRemove(sub.Id, out _)) _log.LogDebug("Event subscription {Id} expired", sub.Id);
     }
 
     private static string Times(Subscription s)
