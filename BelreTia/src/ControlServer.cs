@@ -688,7 +688,7 @@ public sealed class ControlServer : IAsyncDisposable
             // Available is only filled by an earlier check.
             var rel = _update.Available;
             if (rel == null) return Error("There is no new version to install. Check for updates first.");
-            if (IsPortable) return Error("This is the portable copy: download the new version from https://belretia.com/");
+            if (IsPortable) return Error("This is the portable copy: download the new version from " + Updater.WebsiteUrl);
             // A second click during a download doesn't start another one.
             if (_update.Downloading) return Json(State());
             _update.Downloading = true;
@@ -953,7 +953,7 @@ public sealed class ControlServer : IAsyncDisposable
                 error = _update.Error,
                 lastCheck = _update.LastCheck?.ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
                 portable = IsPortable,
-                url = "https://belretia.com/",
+                url = Updater.WebsiteUrl,
             },
             tools = new { installed = Tools.Installed, installing = _tools.Installing, step = _tools.Step, pct = _tools.Pct, error = _tools.Error },
             sources = Config.Sources.Select(s =>

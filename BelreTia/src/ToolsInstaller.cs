@@ -7,7 +7,7 @@ namespace BelreTia;
 public static class ToolsInstaller
 {
     public const string MediaMtxVersion = "v1.21.4";
-    private static string MediaMtxUrl => "https://github.com/bluenviron/mediamtx/releases/download/v1.21.4/mediamtx_v1.21.4_windows_amd64.zip";
+    private static string MediaMtxUrl => $"https://github.com/bluenviron/mediamtx/releases/download/{MediaMtxVersion}/mediamtx_{MediaMtxVersion}_windows_amd64.zip";
 
     /// <summary>ffmpeg download sources, tried in order until one succeeds.</summary>
     private static readonly string[] FfmpegUrls =
