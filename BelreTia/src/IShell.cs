@@ -1,7 +1,7 @@
 namespace BelreTia;
 
 /// <summary>
-/// Schnittstelle zwischen dem Core und der jeweiligen Oberfläche.
+/// The interface between the core and whichever user interface hosts it.
 /// </summary>
 public interface IShell
 {

@@ -5,16 +5,16 @@ using System.Text.Json;
 namespace BelreTia;
 
 /// <summary>
-/// Softwareupdate: prüft gegen die aktuelle Versionsdatei auf dem Server und lädt bei Bedarf die
-/// Setup-Datei herunter. Adresse und Prüfsumme werden vor und nach dem Download geprüft.
+/// Software update: checks the current version file on the server and downloads the setup file
+/// when needed. The address and the checksum are checked before and after the download.
 /// </summary>
 public static class Updater
 {
     public const string WebsiteUrl = "https://belretia.com/";
 
     /// <summary>
-    /// Quelle der Versionsnummer. Überschreibbar per Umgebungsvariable
-    /// `BELRETIA_UPDATE_FEED`; ist sie leer, gilt die Standardadresse.
+    /// Source of the version number. The environment variable `BELRETIA_UPDATE_FEED`
+    /// overrides it; when that is empty, the default address applies.
     /// </summary>
     public static string FeedUrl
     {
@@ -34,7 +34,7 @@ public static class Updater
         return c;
     }
 
-    /// <summary>Fragt die aktuelle Version ab. null = bereits aktuell. Wirft bei Netzfehlern/ungültigem Format.</summary>
+    /// <summary>Asks for the current version. null = already up to date. Throws on network errors or an invalid format.</summary>
     public static async Task<Release?> CheckAsync(CancellationToken ct)
     {
         using var http = NewClient(TimeSpan.FromSeconds(20));
@@ -55,7 +55,7 @@ public static class Updater
         return dto with { Version = Normalize(latest).ToString(3) };
     }
 
-    /// <summary>Angaben zu einer veröffentlichten Version.</summary>
+    /// <summary>The details of a published version.</summary>
     public sealed record Release(string Version, string Url, string Sha256, string Notes);
 
     public static bool IsNewer(Version latest, string current)
@@ -73,9 +73,9 @@ public static class Updater
             u.Host.EndsWith(".belretia.com", StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
-    /// Lädt die Setup-Datei in einen Temp-Ordner. Zielname enthält die Version. Die endgültige
-    /// Adresse nach Weiterleitungen wird gegen die Allowlist geprüft; berechnet SHA-256 während
-    /// des Schreibens.
+    /// Downloads the setup file into a temp folder; the file name carries the version. The final
+    /// address after redirects is checked against the allowlist; SHA-256 is computed while
+    /// writing.
     /// </summary>
     public static async Task<string> DownloadAsync(Release r, Action<int> pct, CancellationToken ct)
     {
@@ -83,7 +83,7 @@ public static class Updater
         Directory.CreateDirectory(dir);
         // Files still in use stay and are skipped silently.
         foreach (var old in Directory.GetFiles(dir))
-            try { File.Delete(old); } catch { } // alte Reste zuerst weg
+            try { File.Delete(old); } catch { } // old leftovers go first
         var file = Path.Combine(dir, "BelreTia-Setup-" + r.Version + ".exe");
         using var http = NewClient(TimeSpan.FromMinutes(30));
         using var resp = await http.GetAsync(r.Url, HttpCompletionOption.ResponseHeadersRead, ct);

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace BelreTia.App;
 
 /// World's smallest IPC: the app process atomically rewrites a tiny file every few
-/// seconds; the watchdog reads it to tell a live app froize from a healthy one. Also the
+/// seconds; the watchdog reads it to tell a live but frozen app from a healthy one. Also the
 /// home of the crash logger for the WinForms app.
 internal static class Heartbeat
 {
