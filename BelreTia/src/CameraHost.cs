@@ -106,12 +106,11 @@ public sealed class CameraHost : IAsyncDisposable
 
     private void MapWeb(WebApplication app, CameraManager cam, OnvifEvents events)
     {
-        var cfg = _cfg;
         app.MapGet("/snapshot/{id}.jpg", async (string id, HttpContext ctx, CancellationToken ct) =>
         {
             // Authentication applies only when users are configured. With an empty list, snapshots
             // are open to anyone, as the status page warns.
-            if(cfg.Users.Count > 0 && Soap.BasicAuth(ctx.Request.Headers.Authorization.FirstOrDefault(), cfg.Users) == null)
+            if(_cfg.Users.Count > 0 && Soap.BasicAuth(ctx.Request.Headers.Authorization.FirstOrDefault(), _cfg.Users) == null)
             {
                 ctx.Response.Headers.WWWAuthenticate = "Basic realm=\"BelreTia\"";
                 return Results.StatusCode(401);
@@ -131,12 +130,12 @@ public sealed class CameraHost : IAsyncDisposable
             // The page reloads itself every 5 seconds.
             sb.Append("<!doctype html><meta charset=utf-8><meta name=viewport content='width=device-width'><meta http-equiv=refresh content=5><title>BelreTia</title>");
             sb.Append("<style>body{font:15px system-ui;margin:24px;max-width:1000px}table{border-collapse:collapse;width:100%}td,th{border-bottom:1px solid #ddd;padding:6px;text-align:left}code{font-size:13px}</style>");
-            sb.Append($"<h1>{WebUtility.HtmlEncode(cfg.Device.Name)}</h1>");
+            sb.Append($"<h1>{WebUtility.HtmlEncode(_cfg.Device.Name)}</h1>");
             sb.Append($"<p>ONVIF: <code>http://{cam.Adapter.Ip}:{cam.OnvifPort}/onvif/device_service</code> · ");
-            sb.Append(cfg.Users.Count > 0 ? $"{cfg.Users.Count} ONVIF user(s), authentication on" : "<b>no ONVIF users: anyone on the network can view</b>");
+            sb.Append(_cfg.Users.Count > 0 ? $"{_cfg.Users.Count} ONVIF user(s), authentication on" : "<b>no ONVIF users: anyone on the network can view</b>");
             sb.Append($" · {events.Count} event subscription(s)");
             sb.Append("</p><table><tr><th>Source</th><th>Type</th><th>Video</th><th>Audio</th><th>Motion</th><th>State</th><th>RTSP</th></tr>");
-            foreach(var s in cfg.Sources)
+            foreach(var s in _cfg.Sources)
             {
                 var st = SourceStatus.Of(s, cam);
                 sb.Append($"<tr><td>{WebUtility.HtmlEncode(s.DisplayName)}</td><td>{s.Type}</td><td>{st.Video}</td><td>{WebUtility.HtmlEncode(st.Audio)}</td>");
